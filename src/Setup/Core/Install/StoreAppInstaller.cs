@@ -483,7 +483,7 @@ public sealed class StoreAppInstaller
     /// </remarks>
     private static async Task ExtractPackageAsync(string crpckPath, string instanceRoot, CancellationToken ct)
     {
-        var fullRoot = Path.GetFullPath(instanceRoot);
+        var fullRoot = Path.TrimEndingDirectorySeparator(Path.GetFullPath(instanceRoot));
         Directory.CreateDirectory(fullRoot);
 
         using var archive = ZipFile.OpenRead(crpckPath);
