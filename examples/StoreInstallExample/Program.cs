@@ -2,15 +2,15 @@ using Setup.Core.Install;
 
 // Installs the base apps a Store reports missing into an instance root, printing each
 // progress line as it is reported.
-if (args.Length is < 4 or > 5)
+if (args.Length != 5)
 {
     Console.Error.WriteLine(
-        "usage: <storeBaseUrl> <instanceRoot> <instanceId> <instanceJwt> [<storePublicKeyBase64>]");
+        "usage: <storeBaseUrl> <instanceRoot> <instanceId> <instanceJwt> <storePublicKeyBase64>");
     return 2;
 }
 
 var result = await new StoreAppInstaller(new HttpClient()).InstallAsync(
-    args[0], args[1], args[2], args[3], args.Length == 5 ? args[4] : null,
+    args[0], args[1], args[2], args[3], args[4],
     new ConsoleProgress(), CancellationToken.None);
 if (!result.Success)
 {

@@ -7,7 +7,7 @@ namespace StoreServer;
 /// <summary>
 /// The Store's instance API over an apps folder holding one folder per app key, each with its
 /// package tree <c>Applications/&lt;Name&gt;/&lt;Version&gt;/**</c>. The package signing key is
-/// an ECDSA P-256 pair made at start and kept in memory.
+/// an ECDSA P-256 pair made at start and kept in memory; its public key is logged at start.
 /// </summary>
 public static class StoreServerApp
 {
@@ -19,6 +19,8 @@ public static class StoreServerApp
         var app = WebApplication.CreateBuilder(args[1..]).Build();
         var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var packages = new ConcurrentDictionary<string, byte[]>();
+        // The operator hands this key to the installer; it trusts no key the catalog carries.
+        app.Logger.LogInformation("Store package public key: {Key}", Convert.ToBase64String(key.ExportSubjectPublicKeyInfo()));
 
         app.MapGet("/api/instance/baseapps", () => Results.Json(new
         {

@@ -100,17 +100,19 @@ public sealed class InstancePoolRouterTests : IDisposable
     }
 
     [Fact]
-    public void RouteFrameworkPayload_RuntimesOnlyLibAssembliesCollide()
+    public void RouteFrameworkPayload_RuntimesLibAssembliesCollideOnlyWithinTheirPlatform()
     {
         Write("rel/runtimes/win-x64/lib/net8.0/A.dll", "lib");
+        Write("rel/runtimes/linux-x64/lib/net8.0/A.dll", "linux lib");
         Write("rel/runtimes/win-x64/native/B.dll", "native");
-        Write("nugets/runtimes/linux-x64/lib/net8.0/A.dll", "rival lib");
-        Write("nugets/runtimes/linux-x64/native/B.dll", "other native");
+        Write("nugets/runtimes/win-x64/lib/net6.0/A.dll", "rival lib");
+        Write("nugets/runtimes/win-x64/lib/net6.0/B.dll", "lib B");
 
         var placements = Route("rel");
 
         Assert.Equal(PlacementAction.DivertedCollision,
-            placements.Single(p => p.RelativePath.EndsWith("A.dll")).Action);
+            placements.Single(p => p.RelativePath.EndsWith(Path.Combine("win-x64", "lib", "net8.0", "A.dll"))).Action);
+        Assert.Equal("linux lib", File.ReadAllText(P("nugets/runtimes/linux-x64/lib/net8.0/A.dll")));
         Assert.Equal(PlacementAction.Added, placements.Single(p => p.RelativePath.EndsWith("B.dll")).Action);
         Assert.Equal("native", File.ReadAllText(P("nugets/runtimes/win-x64/native/B.dll")));
     }

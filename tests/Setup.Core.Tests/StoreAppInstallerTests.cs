@@ -64,13 +64,13 @@ public sealed class StoreAppInstallerTests : IAsyncLifetime
 
     /// <summary>A Store serving one app "Crm" with the given package, signed by the test's key.</summary>
     private Task<string> StartFakeStore(
-        byte[] package, bool withKey = true, string? manifestSha256 = null, IResult? installAnswer = null)
+        byte[] package, string? manifestSha256 = null, IResult? installAnswer = null)
     {
         var app = WebApplication.CreateBuilder(["--urls", "http://127.0.0.1:0"]).Build();
         app.MapGet("/api/instance/baseapps", () => Results.Json(new
         {
             apps = new[] { new { name = "Crm", appKey = "crm", latestVersion = "1.0" } },
-            storePackagePublicKeyBase64 = withKey ? Convert.ToBase64String(_key.ExportSubjectPublicKeyInfo()) : null,
+            storePackagePublicKeyBase64 = TestKey,
         }));
         app.MapPost("/api/instance/install", () => installAnswer ?? Results.Json(new
         {
@@ -101,7 +101,13 @@ public sealed class StoreAppInstallerTests : IAsyncLifetime
         stream.Write(Encoding.UTF8.GetBytes(content));
     }
 
-    private Task<StoreAppInstallResult> Install(string baseUrl, string? publicKey = null, string? instanceRoot = null) =>
+    private string TestKey => Convert.ToBase64String(_key.ExportSubjectPublicKeyInfo());
+
+    /// <summary>The key the stand-in logs at start, read here from its catalog.</summary>
+    private static async Task<string> StoreKey(string store) =>
+        (string)JsonNode.Parse(await new HttpClient().GetStringAsync(store + "/api/instance/baseapps"))!["storePackagePublicKeyBase64"]!;
+
+    private Task<StoreAppInstallResult> Install(string baseUrl, string? publicKey, string? instanceRoot = null) =>
         new StoreAppInstaller(new HttpClient()).InstallAsync(
             baseUrl, instanceRoot ?? Instance, "instance-1", "jwt", publicKey, null, CancellationToken.None);
 
@@ -119,7 +125,8 @@ public sealed class StoreAppInstallerTests : IAsyncLifetime
         WriteApp("docs", "Docs", "2.1", "9a7c4e21-0b3f-4d8e-a6c5-71e2f4b9d063");
         WriteSettings();
 
-        var result = await Install(await StartStore());
+        var store = await StartStore();
+        var result = await Install(store, await StoreKey(store));
 
         Assert.True(result.Success, result.Error);
         Assert.Equal(["Crm 1.0", "Docs 2.1"], result.Installed.Select(a => a.Name + " " + a.Version));
@@ -138,10 +145,10 @@ public sealed class StoreAppInstallerTests : IAsyncLifetime
         WriteApp("crm", "Crm", "1.0", CrmSolutionId);
         WriteSettings();
         var store = await StartStore();
-        Assert.True((await Install(store)).Success);
+        Assert.True((await Install(store, await StoreKey(store))).Success);
         WriteApp("crm", "Crm", "1.10", CrmSolutionId);
 
-        var result = await Install(store);
+        var result = await Install(store, await StoreKey(store));
 
         Assert.True(result.Success, result.Error);
         var crm = Solutions().Single()!;
@@ -154,7 +161,8 @@ public sealed class StoreAppInstallerTests : IAsyncLifetime
     {
         WriteApp("crm", "Crm", "1.0", CrmSolutionId);
 
-        var result = await Install(await StartStore(), instanceRoot: Instance + Path.DirectorySeparatorChar);
+        var store = await StartStore();
+        var result = await Install(store, await StoreKey(store), Instance + Path.DirectorySeparatorChar);
 
         Assert.True(result.Success, result.Error);
         Assert.True(File.Exists(Path.Combine(Instance, "Applications", "Crm", "1.0", "app.xml")));
@@ -165,8 +173,8 @@ public sealed class StoreAppInstallerTests : IAsyncLifetime
     {
         var store = await StartStore();
 
-        var empty = await Install(store);
-        var failed = await Install(store + "/missing");
+        var empty = await Install(store, null);
+        var failed = await Install(store + "/missing", null);
 
         Assert.True(empty.Success);
         Assert.Empty(empty.Installed);
@@ -179,7 +187,7 @@ public sealed class StoreAppInstallerTests : IAsyncLifetime
     {
         var store = await StartFakeStore(Package((AppXmlPath, "<Application />")), manifestSha256: new string('0', 64));
 
-        var result = await Install(store);
+        var result = await Install(store, TestKey);
 
         Assert.False(result.Success);
         Assert.Contains("step 'package-download'", result.Error);
@@ -187,11 +195,12 @@ public sealed class StoreAppInstallerTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task InstallAsync_MissingOrWrongPublicKeyFailsAtVerifySignature()
+    public async Task InstallAsync_NoOperatorKeyOrWrongKeyFailsAtVerifySignature()
     {
         WriteApp("crm", "Crm", "1.0", CrmSolutionId);
-        var missing = await Install(await StartFakeStore(Package((AppXmlPath, "<Application />")), withKey: false));
-        var wrong = await Install(await StartStore(), Convert.ToBase64String(_key.ExportSubjectPublicKeyInfo()));
+        // The catalog carries the signer's key, but only an operator-supplied key is trusted.
+        var missing = await Install(await StartFakeStore(Package((AppXmlPath, "<Application />"))), null);
+        var wrong = await Install(await StartStore(), TestKey);
 
         Assert.Contains("step 'verify-signature'", missing.Error);
         Assert.Contains("step 'verify-signature'", wrong.Error);
@@ -209,8 +218,8 @@ public sealed class StoreAppInstallerTests : IAsyncLifetime
         });
         var unlisted = Edit(package, zip => WriteEntry(zip, "Applications/Crm/1.0/extra.dll", "extra"));
 
-        var tamperedResult = await Install(await StartFakeStore(tampered));
-        var unlistedResult = await Install(await StartFakeStore(unlisted));
+        var tamperedResult = await Install(await StartFakeStore(tampered), TestKey);
+        var unlistedResult = await Install(await StartFakeStore(unlisted), TestKey);
 
         Assert.Contains("step 'verify-checksums'", tamperedResult.Error);
         Assert.Contains("step 'verify-checksums'", unlistedResult.Error);
@@ -223,7 +232,7 @@ public sealed class StoreAppInstallerTests : IAsyncLifetime
     {
         var store = await StartFakeStore(Package(("Applications/Crm/1.0/../../../evil.txt", "evil")));
 
-        var result = await Install(store);
+        var result = await Install(store, TestKey);
 
         Assert.Contains("step 'extract'", result.Error);
         Assert.False(File.Exists(Path.Combine(_root, "evil.txt")));
@@ -235,7 +244,7 @@ public sealed class StoreAppInstallerTests : IAsyncLifetime
         var store = await StartFakeStore(Package((AppXmlPath, "<Application />")),
             installAnswer: Results.Json(new { success = false, message = "No seat left." }, statusCode: 403));
 
-        var result = await Install(store);
+        var result = await Install(store, TestKey);
 
         Assert.False(result.Success);
         Assert.Contains("step 'install-request'", result.Error);

@@ -546,6 +546,15 @@ public static class InstancePoolRouter
             // must never count as a rival or every later release would divert again.
             if (rel.StartsWith(IncomingDirectoryPrefix, PathComparison)) continue;
             if (!IsManagedProbeCandidate(rel, poolLabel)) continue;
+            // runtimes/<rid>/ holds one probe path per platform identifier, so a copy under
+            // another identifier, e.g. "runtimes/linux-x64/lib/..." for "runtimes/win-x64/lib/...",
+            // is no rival.
+            var relSegments = rel.Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            var targetSegments = Path.GetRelativePath(poolRoot, target).Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            if (relSegments.Length > 2 && targetSegments.Length > 2
+                && string.Equals(relSegments[0], RuntimesDirectoryName, PathComparison)
+                && string.Equals(targetSegments[0], RuntimesDirectoryName, PathComparison)
+                && !string.Equals(relSegments[1], targetSegments[1], PathComparison)) continue;
             return candidate;
         }
         return null;

@@ -75,9 +75,10 @@ public sealed class StoreAppInstaller
     /// <param name="instanceJwt">Instance JWT (sent as Bearer).</param>
     /// <param name="publicKeyOverrideBase64">
     /// Operator-supplied store package public key (base64 SPKI DER of an ECDSA P-256
-    /// key). When non-empty this takes precedence over the <c>StorePackagePublicKeyBase64</c>
-    /// the <c>/api/instance/baseapps</c> response itself carries; when both are absent,
-    /// verification fails closed (a base app is never extracted without a signature check).
+    /// key). It is the only key verified against: the <c>StorePackagePublicKeyBase64</c> the
+    /// <c>/api/instance/baseapps</c> response carries comes from the same store as the package
+    /// and cannot vouch for it. When absent, verification fails closed (a base app is never
+    /// extracted without a signature check).
     /// </param>
     public async Task<StoreAppInstallResult> InstallAsync(
         string storeBaseUrl,
@@ -115,9 +116,8 @@ public sealed class StoreAppInstaller
             return result;
         }
 
-        var publicKeyBase64 = !string.IsNullOrWhiteSpace(publicKeyOverrideBase64)
-            ? publicKeyOverrideBase64
-            : baseApps.StorePackagePublicKeyBase64;
+        // The catalog's own key is not used: whoever serves the package could serve its key too.
+        var publicKeyBase64 = publicKeyOverrideBase64;
 
         foreach (var app in baseApps.Apps)
         {
@@ -336,7 +336,7 @@ public sealed class StoreAppInstaller
         if (string.IsNullOrWhiteSpace(publicKeyBase64))
         {
             throw new StoreAppInstallStepException("verify-signature",
-                "Store package public key unavailable (neither override nor baseapps response provided one).");
+                "Store package public key unavailable (no operator-supplied key was given).");
         }
 
         byte[] pubKeyBytes;
