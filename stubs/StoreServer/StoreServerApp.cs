@@ -18,9 +18,10 @@ public static class StoreServerApp
         var appsDir = Path.GetFullPath(args[0]);
         var app = WebApplication.CreateBuilder(args[1..]).Build();
         var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var publicKey = Convert.ToBase64String(key.ExportSubjectPublicKeyInfo());
         var packages = new ConcurrentDictionary<string, byte[]>();
         // The operator hands this key to the installer; it trusts no key the catalog carries.
-        app.Logger.LogInformation("Store package public key: {Key}", Convert.ToBase64String(key.ExportSubjectPublicKeyInfo()));
+        app.Logger.LogInformation("Store package public key: {Key}", publicKey);
 
         app.MapGet("/api/instance/baseapps", () => Results.Json(new
         {
@@ -28,7 +29,7 @@ public static class StoreServerApp
                 .Select(dir => (Key: Path.GetFileName(dir), Tree: ReadTree(dir)))
                 .Where(a => a.Tree is not null)
                 .Select(a => new { name = a.Tree!.Value.Name, appKey = a.Key, latestVersion = a.Tree.Value.Versions[^1] }),
-            storePackagePublicKeyBase64 = Convert.ToBase64String(key.ExportSubjectPublicKeyInfo()),
+            storePackagePublicKeyBase64 = publicKey,
         }));
 
         app.MapPost("/api/instance/install", (HttpRequest request, InstallRequest body) =>
