@@ -104,7 +104,7 @@ public static class InstancePoolRouter
     /// <summary>
     /// An I/O error rendered with the exception type, the Win32 error code and the HRESULT.
     /// </summary>
-    private static string DescribeIoError(System.Exception ex)
+    private static string DescribeIoError(Exception ex)
     {
         // A Win32Exception carries its own native code; otherwise only an HRESULT built from a
         // Win32 error (facility 7, 0x8007xxxx) yields its low 16 bits, e.g. 0x80070005 gives
@@ -196,7 +196,7 @@ public static class InstancePoolRouter
         Directory.CreateDirectory(nugetsRoot);
 
         var placements = new List<PoolPlacement>();
-        var carrier = new CopyStats();
+        var stats = new CopyStats();
         try
         {
             // Placements are appended as each file is written, which lets the catch block undo
@@ -212,7 +212,7 @@ public static class InstancePoolRouter
                 placements,
                 runtimesLeaf,
                 nugetLibsLeaf,
-                carrier);
+                stats);
         }
         catch
         {
@@ -220,7 +220,7 @@ public static class InstancePoolRouter
             // leave them half updated.
             var sharedPoolStillChanged = UndoSharedPoolChanges(placements, log);
             if (sharedPoolStillChanged.Count > 0 && log is not null)
-                log.Invoke(
+                log(
                     $"[warn] route[{FrameworkCategoryName}]: routing failed AND {sharedPoolStillChanged.Count} shared-pool " +
                     $"write(s) could not be undone; the pools are in a mixed state: {string.Join("; ", sharedPoolStillChanged)}");
             // The original exception is rethrown after the undo attempt, so callers always see the
@@ -233,7 +233,7 @@ public static class InstancePoolRouter
         if (log is not null)
             log($"[pool] placed={placements.Count(p => p.Action != PlacementAction.DivertedCollision)} " +
                 $"backed-up={placements.Count(p => !string.IsNullOrEmpty(p.BackupPath))} " +
-                $"diverted={diverted} modes-carried={carrier.ModesCarried}");
+                $"diverted={diverted} modes-carried={stats.ModesCarried}");
         if (diverted > 0 && log is not null)
             log(
                 $"[warn] route[{FrameworkCategoryName}]: {diverted} payload file(s) were NOT put into the shared pools " +
@@ -352,7 +352,7 @@ public static class InstancePoolRouter
         if (runtimesLeaf is not null)
         {
             var runtimesSrc = Path.Combine(binariesDir, runtimesLeaf);
-            var runtimesDest = Path.Combine(nugetsRoot, InstancePoolRouter.RuntimesDirectoryName);
+            var runtimesDest = Path.Combine(nugetsRoot, RuntimesDirectoryName);
             Directory.CreateDirectory(runtimesDest);
             var count = 0;
             foreach (var file in Directory.EnumerateFiles(runtimesSrc, "*", SearchOption.AllDirectories))
@@ -361,7 +361,7 @@ public static class InstancePoolRouter
                 placements.Add(PlaceIntoSharedPool(
                     file, runtimesDest, rel, nugetsRoot,
                     PoolDestination.NugetsRuntimes,
-                    Path.Combine(InstancePoolRouter.RuntimesDirectoryName, rel),
+                    Path.Combine(RuntimesDirectoryName, rel),
                     releaseVersion, sharedPoolBackupRoot, "Nugets", log, stats));
                 count++;
             }
@@ -371,7 +371,7 @@ public static class InstancePoolRouter
         if (nugetLibsLeaf is not null)
         {
             var nugetsSrc = Path.Combine(binariesDir, nugetLibsLeaf);
-            var nugetsDest = Path.Combine(nugetsRoot, InstancePoolRouter.NugetLibsDirectoryName);
+            var nugetsDest = Path.Combine(nugetsRoot, NugetLibsDirectoryName);
             Directory.CreateDirectory(nugetsDest);
             var count = 0;
             foreach (var file in Directory.EnumerateFiles(nugetsSrc, "*", SearchOption.AllDirectories))
@@ -380,7 +380,7 @@ public static class InstancePoolRouter
                 placements.Add(PlaceIntoSharedPool(
                     file, nugetsDest, rel, nugetsRoot,
                     PoolDestination.NugetsLibs,
-                    Path.Combine(InstancePoolRouter.NugetLibsDirectoryName, rel),
+                    Path.Combine(NugetLibsDirectoryName, rel),
                     releaseVersion, sharedPoolBackupRoot, NugetLibsPoolLabel, log, stats));
                 count++;
             }
@@ -461,14 +461,14 @@ public static class InstancePoolRouter
 
         // Collision: a payload assembly must not overwrite or merely trail the identically
         // named assembly already visible elsewhere on the pool's probe path.
-        if ((IsManagedProbeCandidate(relativeInDest, poolLabel)))
+        if (IsManagedProbeCandidate(relativeInDest, poolLabel))
         {
             var rival = FindRivalInPool(collisionScanRoot, Path.GetFileName(relativeInDest), target, poolLabel);
             if (rival is not null)
             {
                 // The release version is sanitized because it becomes one directory name; the
                 // relative path is kept so the parked tree mirrors where the file would have gone.
-                var diverted = Path.Combine(Path.Combine(collisionScanRoot, IncomingDirectoryPrefix + Sanitize(releaseVersion)), relativeInDest);
+                var diverted = Path.Combine(collisionScanRoot, IncomingDirectoryPrefix + Sanitize(releaseVersion), relativeInDest);
                 Directory.CreateDirectory(Path.GetDirectoryName(diverted));
                 CopyWithMode(sourceFile, diverted, stats);
                 if (log is not null)
