@@ -116,9 +116,6 @@ public sealed class StoreAppInstaller
             return result;
         }
 
-        // The catalog's own key is not used: whoever serves the package could serve its key too.
-        var publicKeyBase64 = publicKeyOverrideBase64;
-
         foreach (var app in baseApps.Apps)
         {
             ct.ThrowIfCancellationRequested();
@@ -126,9 +123,10 @@ public sealed class StoreAppInstaller
 
             try
             {
+                // The catalog's own key is not used: whoever serves the package could serve its key too.
                 var installed = await InstallSingleAppAsync(
                     baseUrl, instanceRoot, instanceId, instanceJwt,
-                    publicKeyBase64, app, progress, ct).ConfigureAwait(false);
+                    publicKeyOverrideBase64, app, progress, ct).ConfigureAwait(false);
                 result.Installed.Add(installed);
             }
             catch (OperationCanceledException)
